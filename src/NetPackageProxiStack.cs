@@ -9,7 +9,7 @@ namespace ProxiStack
     /// </summary>
     public enum ProxiStackType : byte
     {
-        Stack = 0,
+        Stash = 0,
         Restock = 1
     }
 
@@ -166,7 +166,7 @@ namespace ProxiStack
                     {
                         switch (this.actionType)
                         {
-                            case ProxiStackType.Stack:
+                            case ProxiStackType.Stash:
                                 ProxiStackManager.PerformStashClient(playerPos, this.containerOffsets);
                                 break;
                             case ProxiStackType.Restock:

@@ -20,6 +20,20 @@ namespace ProxiStack
         private static FieldInfo _maxCountField;
         private static bool _maxCountFieldResolved = false;
 
+        /// <summary>
+        /// The objective's MaxCount, read through a field looked up once; without the field there
+        /// is no cap.
+        /// </summary>
+        internal static int MaxCountOf(Challenges.BaseChallengeObjective objective)
+        {
+            if (!_maxCountFieldResolved)
+            {
+                _maxCountField = typeof(Challenges.BaseChallengeObjective).GetField("MaxCount", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                _maxCountFieldResolved = true;
+            }
+            return _maxCountField != null ? (int)_maxCountField.GetValue(objective) : int.MaxValue;
+        }
+
         private static bool IsModSafeForMultiplayer()
         {
             return true;

@@ -14,37 +14,38 @@ namespace ProxiStack
     {
         private string configFilePath;
 
-        public List<StorageType> StoragePriority { get; private set; }
-        public Vector3i CraftingDistance { get; private set; }
-        public bool EnableForCrafting { get; private set; }
-        public bool EnableForRepair { get; private set; }
-        public bool EnableForUpgrade { get; private set; }
-        public bool EnableForPainting { get; private set; }
-        public bool EnableForReload { get; private set; }
-        public bool EnableForTrader { get; private set; }
-        public bool EnableForQuests { get; private set; }
-        public bool EnableForLockpicking { get; private set; }
-        public bool PullFromVehicles { get; private set; }
-        public bool PullFromDrones { get; private set; }
-        public bool PullFromDewCollectors { get; private set; }
-        public bool PullFromWorkstationOutputs { get; private set; }
-        public bool AllowLockedContainers { get; private set; }
-        public bool EnableForStash { get; private set; }
-        public bool EnableForRestock { get; private set; }
-        public bool EnableForLock { get; private set; }
-        public Vector3i StashDistance { get; private set; }
-        public bool LockModeIconVisible { get; private set; }
-        public Color32 LockIconColor { get; private set; }
-        public Color32 LockBorderColor { get; private set; }
-        public KeyCode[] StashHotkeys { get; private set; }
-        public KeyCode[] RestockHotkeys { get; private set; }
-        public KeyCode[] LockHotkeys { get; private set; }
-        public bool MultiplayerImmediateLock { get; private set; }
-        public int MultiplayerHandshakeTimeoutSeconds { get; private set; }
+        public List<StorageType> StoragePriority { get; private set; } = new List<StorageType> { StorageType.Drone, StorageType.DewCollector, StorageType.Workstation, StorageType.Container, StorageType.Vehicle };
+        public Vector3i CraftingDistance { get; private set; } = new Vector3i(25, 25, 25);
+        public bool EnableForCrafting { get; private set; } = true;
+        public bool EnableForRepair { get; private set; } = true;
+        public bool EnableForUpgrade { get; private set; } = true;
+        public bool EnableForPainting { get; private set; } = true;
+        public bool EnableForReload { get; private set; } = true;
+        public bool EnableForTrader { get; private set; } = true;
+        public bool EnableForQuests { get; private set; } = true;
+        public bool EnableForLockpicking { get; private set; } = true;
+        public bool PullFromVehicles { get; private set; } = true;
+        public bool PullFromDrones { get; private set; } = true;
+        public bool PullFromDewCollectors { get; private set; } = true;
+        public bool PullFromWorkstationOutputs { get; private set; } = true;
+        public bool AllowLockedContainers { get; private set; } = true;
+        public bool EnableForStash { get; private set; } = true;
+        public bool EnableForRestock { get; private set; } = true;
+        public bool EnableForLock { get; private set; } = true;
+        public Vector3i StashDistance { get; private set; } = new Vector3i(15, 15, 15);
+        public bool LockModeIconVisible { get; private set; } = true;
+        public Color32 LockIconColor { get; private set; } = new Color32(255, 0, 0, 255);
+        public Color32 LockBorderColor { get; private set; } = new Color32(128, 0, 0, 0);
+        public KeyCode[] StashHotkeys { get; private set; } = { KeyCode.LeftAlt, KeyCode.X };
+        public KeyCode[] RestockHotkeys { get; private set; } = { KeyCode.LeftAlt, KeyCode.Z };
+        public KeyCode[] LockHotkeys { get; private set; } = { KeyCode.LeftAlt };
+        public bool MultiplayerImmediateLock { get; private set; } = true;
+        public int MultiplayerHandshakeTimeoutSeconds { get; private set; } = 10;
 
         /// <summary>
-        /// If the file is missing, Save is called and the method returns without reading any
-        /// values. The path is stored first because Save writes to it.
+        /// If the file is missing, Save writes the defaults that the properties start with and the
+        /// method returns without reading any values. The path is stored first because Save writes
+        /// to it.
         /// </summary>
         public void Load(string filePath)
         {
@@ -58,7 +59,7 @@ namespace ProxiStack
 
             // Any exception here, such as malformed XML or a non-numeric distance, ends the whole
             // read. Properties assigned before the throw keep their new values, and later ones
-            // keep their previous values.
+            // keep their defaults.
             try
             {
                 XmlDocument xml = new XmlDocument();
