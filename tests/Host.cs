@@ -2,6 +2,7 @@
 // a fresh world through the stand-in for each test.
 using System;
 using System.IO;
+using System.Linq;
 using ProxiStack;
 using UnityEngine;
 using Xunit;
@@ -16,6 +17,8 @@ namespace ProxiStack.Tests
         public static readonly ItemValue Wood = ItemClass.Register(new ItemClass("resourceWood", 500));
         public static readonly ItemValue Water = ItemClass.Register(new ItemClass("drinkJarBoiledWater", 50));
         public static readonly ProxiStackMod Mod;
+        /// <summary>What InitMod logged.</summary>
+        public static readonly string[] InitLog;
 
         /// <summary>A mod folder with the mod's Config/ and no settings file, as on a first start.</summary>
         static Host()
@@ -27,8 +30,10 @@ namespace ProxiStack.Tests
                 File.Copy(file, target);
             }
             XUi.ModFolders.Add(ModFolder);
+            int before = Log.Lines.Count;
             Mod = new ProxiStackMod();
             Mod.InitMod(new Mod { Path = ModFolder });
+            InitLog = Log.Lines.Skip(before).ToArray();
         }
 
         /// <summary>Loads settings written from the given tags; no tags gives the defaults.</summary>

@@ -22,8 +22,8 @@ namespace ProxiStack.Tests
                 Assert.Contains(ProxiStackMod.HarmonyId, Harmony.GetPatchInfo(original).Owners);
             }
             Assert.Equal(typeof(NetPackageProxiStack), NetPackageManager.knownPackageTypes["NetPackageProxiStack"]);
-            Assert.DoesNotContain(Log.Lines, l => l.StartsWith("WRN"));
-            Assert.Equal(2, Log.Lines.Count(l => l.Contains("Transpiler successfully patched")));
+            Assert.DoesNotContain(Host.InitLog, l => l.StartsWith("WRN"));
+            Assert.Equal(2, Host.InitLog.Count(l => l.Contains("Transpiler successfully patched")));
         }
     }
 }
