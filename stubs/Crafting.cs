@@ -167,7 +167,6 @@ public class XUiC_WorkstationWindowGroup : XUiC_CraftingWindowGroup
     public XUiC_WorkstationWindowGroup(XUi _xui, TileEntityWorkstation _workstation)
     {
         _xui.AddWindow(this);
-        WindowGroup = new XUiWindowGroup { Controller = this };
         WorkstationData = new XUiM_Workstation(_workstation);
         outputWindow = AddChild(new XUiC_WorkstationOutputGrid { WorkstationData = WorkstationData });
         inputWindow = AddChild(new XUiC_WorkstationInputGrid { WorkstationData = WorkstationData });

@@ -47,10 +47,17 @@ public class XUiController
     public T AddChild<T>(T _child) where T : XUiController
     {
         _child.Parent = this;
-        _child.xui = xui;
-        _child.WindowGroup = WindowGroup;
         Children.Add(_child);
+        _child.attach(xui, WindowGroup);
         return _child;
+    }
+
+    private void attach(XUi _xui, XUiWindowGroup _windowGroup)
+    {
+        xui = _xui;
+        WindowGroup = _windowGroup;
+        foreach (XUiController child in Children)
+            child.attach(_xui, _windowGroup);
     }
 
     public XUiController GetChildById(string _id)
@@ -138,6 +145,7 @@ public class XUi
     public T AddWindow<T>(T _window) where T : XUiController
     {
         _window.xui = this;
+        _window.WindowGroup = new XUiWindowGroup { Controller = _window };
         windows.Add(_window);
         return _window;
     }
