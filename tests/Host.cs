@@ -13,6 +13,10 @@ namespace ProxiStack.Tests
 {
     public static class Host
     {
+        /// <summary>The mod is loaded once, when the tests load, before any test runs.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Load() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Host).TypeHandle);
+
         public static readonly string ModFolder = Path.Combine(Path.GetTempPath(), "ProxiStackMod-" + Guid.NewGuid().ToString("N"));
         public static readonly ItemValue Wood = ItemClass.Register(new ItemClass("resourceWood", 500));
         public static readonly ItemValue Water = ItemClass.Register(new ItemClass("drinkJarBoiledWater", 50));
