@@ -79,14 +79,17 @@ public class XUiController
         return found.Count > 0 ? found[0] : null;
     }
 
-    public List<T> GetChildrenByType<T>() where T : XUiController
+    public List<T> GetChildrenByType<T>() where T : XUiController => FindByType<T>(Children);
+
+    /// <summary>The given controllers and their descendants that are of type T.</summary>
+    public static List<T> FindByType<T>(List<XUiController> _controllers) where T : XUiController
     {
         List<T> found = new List<T>();
-        foreach (XUiController child in Children)
+        foreach (XUiController c in _controllers)
         {
-            if (child is T t)
+            if (c is T t)
                 found.Add(t);
-            found.AddRange(child.GetChildrenByType<T>());
+            found.AddRange(c.GetChildrenByType<T>());
         }
         return found;
     }
@@ -150,17 +153,7 @@ public class XUi
         return _window;
     }
 
-    public List<T> GetChildrenByType<T>() where T : XUiController
-    {
-        List<T> found = new List<T>();
-        foreach (XUiController w in windows)
-        {
-            if (w is T t)
-                found.Add(t);
-            found.AddRange(w.GetChildrenByType<T>());
-        }
-        return found;
-    }
+    public List<T> GetChildrenByType<T>() where T : XUiController => XUiController.FindByType<T>(windows);
 
     /// <summary>Appends a control for each named element that a mod's windows.xml appends to the window.</summary>
     public void ApplyModWindows(XUiController _window, string _windowName)
