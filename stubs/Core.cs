@@ -13,8 +13,6 @@ public static class Log
 
     public static void Warning(string _s) => write("WRN " + _s);
 
-    public static void Error(string _s) => write("ERR " + _s);
-
     private static void write(string line)
     {
         lock (Lines)

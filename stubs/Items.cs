@@ -47,10 +47,6 @@ public class ItemValue
     public int Meta;
     public byte SelectedAmmoTypeIndex;
 
-    public ItemValue()
-    {
-    }
-
     public ItemValue(int _type, bool _bCreateDefaultParts = false)
     {
         type = _type;
