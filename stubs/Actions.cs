@@ -36,17 +36,8 @@ public struct BlockValue
 
 public class ItemActionRepair : ItemAction
 {
-    private static int carried(EntityAlive _e, ItemValue _item) => _e.bag.GetItemCount(_item) + _e.inventory.GetItemCount(_item);
-
     private static bool take(EntityAlive _e, ItemStack _need)
-    {
-        if (carried(_e, _need.itemValue) < _need.count)
-            return false;
-        int got = _e.bag.DecItem(_need.itemValue, _need.count);
-        if (got < _need.count)
-            got += _e.inventory.DecItem(_need.itemValue, _need.count - got);
-        return got >= _need.count;
-    }
+        => _e.CarriedCount(_need.itemValue) >= _need.count && _e.TakeCarried(_need.itemValue, _need.count) >= _need.count;
 
     /// <summary>A damaged block needs its repair item, an intact one its upgrade item.</summary>
     private static ItemStack required(BlockValue _bv) => _bv.damage > 0 ? _bv.Block.RepairItem : _bv.Block.UpgradeItem;
@@ -54,12 +45,12 @@ public class ItemActionRepair : ItemAction
     public bool CanRemoveRequiredResource(ItemInventoryData data, BlockValue blockValue)
     {
         ItemStack need = required(blockValue);
-        return carried(data.holdingEntity, need.itemValue) >= need.count;
+        return data.holdingEntity.CarriedCount(need.itemValue) >= need.count;
     }
 
     public bool RemoveRequiredResource(ItemInventoryData data, BlockValue blockValue) => take(data.holdingEntity, required(blockValue));
 
-    public bool canRemoveRequiredItem(ItemInventoryData _data, ItemStack _itemStack) => carried(_data.holdingEntity, _itemStack.itemValue) >= _itemStack.count;
+    public bool canRemoveRequiredItem(ItemInventoryData _data, ItemStack _itemStack) => _data.holdingEntity.CarriedCount(_itemStack.itemValue) >= _itemStack.count;
 
     public bool removeRequiredItem(ItemInventoryData _data, ItemStack _itemStack) => take(_data.holdingEntity, _itemStack);
 }
@@ -100,7 +91,7 @@ public class ItemActionRanged : ItemAction
         ItemValue gun = _actionData.invData.itemValue;
         ItemValue ammo = ItemClass.GetItem(MagazineItemNames[gun.SelectedAmmoTypeIndex]);
         EntityAlive e = _actionData.invData.holdingEntity;
-        return gun.Meta < BulletsPerMagazine && e.bag.GetItemCount(ammo) + e.inventory.GetItemCount(ammo) > 0;
+        return gun.Meta < BulletsPerMagazine && e.CarriedCount(ammo) > 0;
     }
 }
 
@@ -110,12 +101,7 @@ public class AnimatorRangedReloadState
     public int GetAmmoCount(EntityAlive ea, ItemValue ammo, int modifiedMagazineSize)
     {
         int deficit = modifiedMagazineSize - ea.inventory.holdingItemItemValue.Meta;
-        if (deficit <= 0)
-            return 0;
-        int got = ea.bag.DecItem(ammo, deficit);
-        if (got < deficit)
-            got += ea.inventory.DecItem(ammo, deficit - got);
-        return got;
+        return deficit <= 0 ? 0 : ea.TakeCarried(ammo, deficit);
     }
 }
 
@@ -147,9 +133,7 @@ public class ItemActionTextureBlock : ItemAction
     public bool InfiniteAmmo;
     public ItemValue currentMagazineItem;
 
-    private int carried(EntityAlive _e) => _e.bag.GetItemCount(currentMagazineItem) + _e.inventory.GetItemCount(currentMagazineItem);
-
-    public bool checkAmmo(ItemActionData _actionData) => InfiniteAmmo || carried(_actionData.invData.holdingEntity) > 0;
+    public bool checkAmmo(ItemActionData _actionData) => InfiniteAmmo || _actionData.invData.holdingEntity.CarriedCount(currentMagazineItem) > 0;
 
     /// <summary>Takes the texture's paint cost from the backpack, then the toolbelt.</summary>
     public bool decreaseAmmo(ItemActionData _actionData)
@@ -158,11 +142,9 @@ public class ItemActionTextureBlock : ItemAction
             return true;
         int cost = BlockTextureData.list[((ItemActionTextureBlockData)_actionData).idx].PaintCost;
         EntityAlive e = _actionData.invData.holdingEntity;
-        if (carried(e) < cost)
+        if (e.CarriedCount(currentMagazineItem) < cost)
             return false;
-        int got = e.bag.DecItem(currentMagazineItem, cost);
-        if (got < cost)
-            e.inventory.DecItem(currentMagazineItem, cost - got);
+        e.TakeCarried(currentMagazineItem, cost);
         return true;
     }
 }
@@ -179,7 +161,7 @@ public class XUiC_HUDStatBar : XUiController
         ItemValue held = player.inventory.holdingItemItemValue;
         ItemActionRanged gun = held.ItemClass?.Actions.Length > 0 ? held.ItemClass.Actions[0] as ItemActionRanged : null;
         activeAmmoItemValue = gun != null ? ItemClass.GetItem(gun.MagazineItemNames[held.SelectedAmmoTypeIndex]) : ItemValue.None;
-        currentAmmoCount = gun != null ? player.bag.GetItemCount(activeAmmoItemValue) + player.inventory.GetItemCount(activeAmmoItemValue) : 0;
+        currentAmmoCount = gun != null ? player.CarriedCount(activeAmmoItemValue) : 0;
     }
 }
 
@@ -217,7 +199,7 @@ namespace Challenges
         public void ItemsChanged()
         {
             EntityPlayerLocal player = GameManager.Instance.World.GetPrimaryPlayer();
-            Current = player.bag.GetItemCount(expectedItem) + player.inventory.GetItemCount(expectedItem);
+            Current = player.CarriedCount(expectedItem);
             HandleUpdatingCurrent();
         }
     }

@@ -14,7 +14,7 @@ public class XUiM_PlayerInventory
         localPlayer = _localPlayer;
     }
 
-    private int carried(ItemValue _itemValue) => localPlayer.bag.GetItemCount(_itemValue) + localPlayer.inventory.GetItemCount(_itemValue);
+    private int carried(ItemValue _itemValue) => localPlayer.CarriedCount(_itemValue);
 
     public int GetItemCount(ItemValue _itemValue) => carried(_itemValue);
 
@@ -34,12 +34,7 @@ public class XUiM_PlayerInventory
     public void RemoveItems(IList<ItemStack> _itemStacks, int _multiplier = 1, IList<ItemStack> _removedItems = null)
     {
         foreach (ItemStack s in _itemStacks)
-        {
-            int need = s.count * _multiplier;
-            int got = localPlayer.bag.DecItem(s.itemValue, need, false, _removedItems);
-            if (got < need)
-                localPlayer.inventory.DecItem(s.itemValue, need - got, false, _removedItems);
-        }
+            localPlayer.TakeCarried(s.itemValue, s.count * _multiplier, _removedItems);
     }
 
     public bool AddItem(ItemStack _stack) => localPlayer.bag.AddItem(_stack);

@@ -219,6 +219,18 @@ public class Entity
 public class EntityAlive : Entity
 {
     public Inventory inventory = new Inventory(10);
+
+    /// <summary>What the backpack and the toolbelt hold of the item.</summary>
+    public int CarriedCount(ItemValue _item) => bag.GetItemCount(_item) + inventory.GetItemCount(_item);
+
+    /// <summary>Takes up to _count from the backpack, then the toolbelt; returns how many.</summary>
+    public int TakeCarried(ItemValue _item, int _count, IList<ItemStack> _removedItems = null)
+    {
+        int got = bag.DecItem(_item, _count, false, _removedItems);
+        if (got < _count)
+            got += inventory.DecItem(_item, _count - got, false, _removedItems);
+        return got;
+    }
 }
 
 public class EntityPlayer : EntityAlive
