@@ -18,6 +18,7 @@ namespace ProxiStack
         private int playerEntityId;
         private ProxiStackType actionType;
         private List<Vector3i> containerOffsets;
+        private Vector3i basePosition;
 
         public NetPackageProxiStack()
         {
@@ -53,8 +54,9 @@ namespace ProxiStack
         {
             try
             {
-                // Wire order is int32 entity id, byte action, uint16 count, then count triples of
-                // int16 offsets; write must match this field for field.
+                // Wire order is int32 entity id, byte action, uint16 count, count triples of int16
+                // offsets, then the int32 triple they are relative to; write must match this field
+                // for field.
                 this.playerEntityId = _reader.ReadInt32();
                 this.actionType = (ProxiStackType)_reader.ReadByte();
                 int count = _reader.ReadUInt16();
@@ -66,6 +68,7 @@ namespace ProxiStack
                     int z = _reader.ReadInt16();
                     this.containerOffsets.Add(new Vector3i(x, y, z));
                 }
+                this.basePosition = new Vector3i(_reader.ReadInt32(), _reader.ReadInt32(), _reader.ReadInt32());
             }
             catch (Exception e)
             {
@@ -95,6 +98,9 @@ namespace ProxiStack
                         _writer.Write((short)this.containerOffsets[i].z);
                     }
                 }
+                _writer.Write(this.basePosition.x);
+                _writer.Write(this.basePosition.y);
+                _writer.Write(this.basePosition.z);
             }
             catch (Exception e)
             {
@@ -140,6 +146,7 @@ namespace ProxiStack
                     NetPackageProxiStack response = NetPackageManager
                         .GetPackage<NetPackageProxiStack>()
                         .Setup(this.playerEntityId, this.actionType, offsets);
+                    response.basePosition = playerPos;
 
                     // The reply goes only to the connection for this entity; if no client is
                     // found, nothing is sent.
@@ -158,9 +165,9 @@ namespace ProxiStack
                         return;
                     }
 
-                    // World positions are rebuilt from this client's own view of the player's
-                    // position, which can differ from the one the server used.
-                    Vector3i playerPos = new Vector3i(clientPlayer.position);
+                    // World positions are rebuilt from the position the server took the offsets
+                    // from, since the player may have moved since.
+                    Vector3i playerPos = this.basePosition;
 
                     if (this.containerOffsets != null)
                     {

@@ -1296,7 +1296,8 @@ namespace ProxiStack
             public static void Postfix(XUiM_PlayerInventory __instance, int _itemId, ref int __result)
             {
                 var config = ProxiStackMod.Instance?.Config;
-                if (config == null) return;
+                if (config == null || !config.EnableForCrafting) return;
+                if (!IsModSafeForMultiplayer()) return;
                 if (GameManager.Instance.World == null) return;
                 EntityPlayerLocal player = GameManager.Instance.World.GetPrimaryPlayer();
                 if (player == null) return;
@@ -1392,12 +1393,13 @@ namespace ProxiStack
         private class Patch_XUiM_Vehicle_RepairVehicle
         {
             /// <summary>
-            /// The flag is only set when repair is enabled in config.
+            /// The flag is set whether or not repair is enabled in config, so the DecItem patches
+            /// follow EnableForRepair and not EnableForCrafting.
             /// </summary>
             public static void Prefix()
             {
                 var config = ProxiStackMod.Instance?.Config;
-                if (config == null || !config.EnableForRepair) return;
+                if (config == null) return;
                 Patches.ActionState.IsRepairActive = true;
             }
 

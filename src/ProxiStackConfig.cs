@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Xml;
 using UnityEngine;
 
@@ -58,8 +59,8 @@ namespace ProxiStack
             }
 
             // Any exception here, such as malformed XML or a non-numeric distance, ends the whole
-            // read. Properties assigned before the throw keep their new values, and later ones
-            // keep their defaults.
+            // read, and every property goes back to its default, also those assigned before the
+            // throw.
             try
             {
                 XmlDocument xml = new XmlDocument();
@@ -148,6 +149,9 @@ namespace ProxiStack
             catch (Exception ex)
             {
                 Log.Warning($"[ProxiStack] Failed to load config: {ex.Message}. Using defaults.");
+                ProxiStackConfig defaults = new ProxiStackConfig();
+                foreach (PropertyInfo property in typeof(ProxiStackConfig).GetProperties())
+                    property.SetValue(this, property.GetValue(defaults));
             }
         }
 

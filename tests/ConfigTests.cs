@@ -62,7 +62,7 @@ namespace ProxiStack.Tests
 
             ProxiStackConfig broken = Load("<xml><EnableForStash>false</EnableForStash><StashDistance>a b c</StashDistance>"
                 + "<LockedSlotsIconColor>1 2 3 4</LockedSlotsIconColor><MultiplayerHandshakeTimeoutSeconds>30</MultiplayerHandshakeTimeoutSeconds></xml>");
-            Assert.False(broken.EnableForStash);
+            Assert.True(broken.EnableForStash);
             Assert.Equal(new Vector3i(15, 15, 15), broken.StashDistance);
             Assert.Equal(new Color32(255, 0, 0, 255), broken.LockIconColor);
             Assert.Equal(10, broken.MultiplayerHandshakeTimeoutSeconds);

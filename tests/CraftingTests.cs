@@ -94,7 +94,7 @@ namespace ProxiStack.Tests
             ItemActionEntryCraft entry = Entry(game, recipe);
             entry.OnActivated();
             Assert.Equal(0, game.Player.bag.GetItemCount(Plank));
-            Assert.Equal(25, inv.GetItemCount(Host.Wood.type));
+            Assert.Equal(5, inv.GetItemCount(Host.Wood.type));
         }
 
         [Fact]

@@ -19,11 +19,13 @@ namespace ProxiStack.Tests
             return game;
         }
 
-        private static void RoundTrip(Game game, ClientInfo client)
+        /// <summary>The player walks the given number of blocks along x before the reply arrives.</summary>
+        private static void RoundTrip(Game game, ClientInfo client, float walked = 0f)
         {
             Assert.Single(game.Connection.toServer);
             game.Connection.Deliver(game.Connection.toServer, true);
             Assert.Single(client.queue);
+            game.Player.position = new Vector3(game.Player.position.x + walked, game.Player.position.y, game.Player.position.z);
             game.Connection.Deliver(client.queue, false);
         }
 
@@ -36,7 +38,7 @@ namespace ProxiStack.Tests
 
             game.Hotkey(KeyCode.X);
             Assert.Equal(30, game.Bag[0].count);
-            RoundTrip(game, client);
+            RoundTrip(game, client, 1f);
 
             Assert.Equal(500, Game.Items(chest)[0].count);
             Assert.Equal(20, game.Bag[0].count);
