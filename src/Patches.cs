@@ -795,12 +795,12 @@ namespace ProxiStack
                     // Only the first GetAllItemStacks call that is followed by ToArray is patched.
                     // The inserted call takes the array left on the evaluation stack and leaves
                     // its replacement there, so the helper must take and return ItemStack[].
-                    if (codes[i].opcode == OpCodes.Callvirt && codes[i].operand is MethodInfo originalMethod1 && originalMethod1.Name == "GetAllItemStacks")
+                    if (codes[i].opcode == OpCodes.Callvirt && codes[i].operand is MethodInfo getAllItemStacks && getAllItemStacks.Name == "GetAllItemStacks")
                     {
                         // GetAllItemStacks() gefolgt von .ToArray()
                         for (int j = i + 1; j < Math.Min(i + 6, codes.Count); j++)
                         {
-                            if (codes[j].operand is MethodInfo originalMethod2 && originalMethod2.Name == "ToArray")
+                            if (codes[j].operand is MethodInfo toArray && toArray.Name == "ToArray")
                             {
                                 MethodInfo helperMethod = AccessTools.Method(typeof(Patch_RecipeCraftCount_calcMaxCraftable), nameof(AddContainerItemsArray));
                                 codes.Insert(j + 1, new CodeInstruction(OpCodes.Call, helperMethod));
@@ -1115,21 +1115,21 @@ namespace ProxiStack
                     if (__instance.MagazineItemNames == null) return;
                     
                     // Magazine size after passive effects, starting from BulletsPerMagazine.
-                    int num = (int)EffectManager.GetValue(PassiveEffects.MagazineSize, holdingItemItemValue, __instance.BulletsPerMagazine, _actionData.invData.holdingEntity, null, default(FastTags<TagGroup.Global>), true, true, true, true, true, 1, true, false);
+                    int magazineSize = (int)EffectManager.GetValue(PassiveEffects.MagazineSize, holdingItemItemValue, __instance.BulletsPerMagazine, _actionData.invData.holdingEntity, null, default(FastTags<TagGroup.Global>), true, true, true, true, true, 1, true, false);
                     int meta = _actionData.invData.itemValue.Meta;
-                    bool flag = __instance.isJammed(holdingItemItemValue);
+                    bool isJammed = __instance.isJammed(holdingItemItemValue);
 
                     // A full magazine that is not jammed keeps the vanilla answer.
-                    if (meta >= num && !flag) return;
+                    if (meta >= magazineSize && !isJammed) return;
 
                     // 1. Check current ammo type availability (player inventory + nearby containers)
-                    ItemValue itemValue = ItemClass.GetItem(__instance.MagazineItemNames[(int)holdingItemItemValue.SelectedAmmoTypeIndex], false);
+                    ItemValue selectedAmmo = ItemClass.GetItem(__instance.MagazineItemNames[holdingItemItemValue.SelectedAmmoTypeIndex], false);
                     // Counts the selected ammo in the bag, the toolbelt and nearby containers.
                     // Bag.GetItemCount only includes containers during repair or upgrade, so
                     // containers are counted once here.
-                    int itemCount = player.bag.GetItemCount(itemValue, -1, -1, true) + player.inventory.GetItemCount(itemValue, false, -1, -1, true);
-                    itemCount += ContainerHelper.GetNearbyItemCount(new Vector3i(player.position), config.CraftingDistance, config.AllowLockedContainers, itemValue);
-                    if (itemCount > 0)
+                    int selectedCount = player.bag.GetItemCount(selectedAmmo, -1, -1, true) + player.inventory.GetItemCount(selectedAmmo, false, -1, -1, true);
+                    selectedCount += ContainerHelper.GetNearbyItemCount(new Vector3i(player.position), config.CraftingDistance, config.AllowLockedContainers, selectedAmmo);
+                    if (selectedCount > 0)
                     {
                         __result = true;
                         return;
@@ -1139,11 +1139,11 @@ namespace ProxiStack
                     bool foundAlternative = false;
                     for (int j = 0; j < __instance.MagazineItemNames.Length; j++)
                     {
-                        ItemValue itemValue2 = ItemClass.GetItem(__instance.MagazineItemNames[j], false);
-                        int count2 = player.bag.GetItemCount(itemValue2, -1, -1, true) + player.inventory.GetItemCount(itemValue2, false, -1, -1, true);
-                        count2 += ContainerHelper.GetNearbyItemCount(new Vector3i(player.position), config.CraftingDistance, config.AllowLockedContainers, itemValue2);
+                        ItemValue alternativeAmmo = ItemClass.GetItem(__instance.MagazineItemNames[j], false);
+                        int alternativeCount = player.bag.GetItemCount(alternativeAmmo, -1, -1, true) + player.inventory.GetItemCount(alternativeAmmo, false, -1, -1, true);
+                        alternativeCount += ContainerHelper.GetNearbyItemCount(new Vector3i(player.position), config.CraftingDistance, config.AllowLockedContainers, alternativeAmmo);
 
-                        if (count2 > 0)
+                        if (alternativeCount > 0)
                         {
                             // Found an alternative ammo! Switch the held item's selected ammo type index.
                             holdingItemItemValue.SelectedAmmoTypeIndex = (byte)j;
@@ -1183,43 +1183,43 @@ namespace ProxiStack
                 
                 try
                 {
-                    int num = player.inventory.holdingItemItemValue.Meta;
+                    int loadedRounds = player.inventory.holdingItemItemValue.Meta;
                     // Deficit to fill: magazine size minus the rounds already loaded. A full or
                     // overfilled magazine takes nothing.
-                    int itemCount = modifiedMagazineSize - num;
+                    int deficit = modifiedMagazineSize - loadedRounds;
                     
-                    if (itemCount <= 0)
+                    if (deficit <= 0)
                     {
                         __result = 0;
                         return false;
                     }
 
-                    int num2 = 0;
+                    int taken = 0;
                     // Bag.DecItem and Inventory.DecItem are patched too. With no repair, upgrade
                     // or refuel flag set, their postfixes follow EnableForCrafting and may already
                     // fill the shortfall from nearby containers, so the later steps here can find
                     // nothing left to take.
-                    int num3 = player.bag.DecItem(ammo, itemCount, false, null);
-                    num2 += num3;
-                    itemCount -= num3;
+                    int fromBag = player.bag.DecItem(ammo, deficit, false, null);
+                    taken += fromBag;
+                    deficit -= fromBag;
 
-                    if (itemCount > 0)
+                    if (deficit > 0)
                     {
-                        int num4 = player.inventory.DecItem(ammo, itemCount, false, null);
-                        num2 += num4;
-                        itemCount -= num4;
+                        int fromToolbelt = player.inventory.DecItem(ammo, deficit, false, null);
+                        taken += fromToolbelt;
+                        deficit -= fromToolbelt;
                     }
 
-                    if (itemCount > 0)
+                    if (deficit > 0)
                     {
-                        int num5 = ContainerHelper.RemoveNearbyItems(new Vector3i(player.position), config.CraftingDistance, config.AllowLockedContainers, ammo, itemCount, null);
-                        num2 += num5;
-                        itemCount -= num5;
+                        int fromContainers = ContainerHelper.RemoveNearbyItems(new Vector3i(player.position), config.CraftingDistance, config.AllowLockedContainers, ammo, deficit, null);
+                        taken += fromContainers;
+                        deficit -= fromContainers;
                     }
 
                     // The result is what was actually removed. It is less than the deficit when
                     // all sources together run short.
-                    __result = num2;
+                    __result = taken;
                     return false; // Skip original method
                 }
                 catch (Exception ex)
@@ -1247,38 +1247,38 @@ namespace ProxiStack
                 
                 try
                 {
-                    int num = player.inventory.holdingItemItemValue.Meta;
-                    int itemCount = modifiedMagazineSize - num;
+                    int loadedRounds = player.inventory.holdingItemItemValue.Meta;
+                    int deficit = modifiedMagazineSize - loadedRounds;
                     
-                    if (itemCount <= 0)
+                    if (deficit <= 0)
                     {
                         __result = 0;
                         return false;
                     }
 
-                    int num2 = 0;
+                    int taken = 0;
                     // Bag.DecItem and Inventory.DecItem are patched too. With crafting enabled and
                     // no mode flag set, their postfixes can already draw from nearby containers
                     // before the explicit container step below.
-                    int num3 = player.bag.DecItem(ammo, itemCount, false, null);
-                    num2 += num3;
-                    itemCount -= num3;
+                    int fromBag = player.bag.DecItem(ammo, deficit, false, null);
+                    taken += fromBag;
+                    deficit -= fromBag;
 
-                    if (itemCount > 0)
+                    if (deficit > 0)
                     {
-                        int num4 = player.inventory.DecItem(ammo, itemCount, false, null);
-                        num2 += num4;
-                        itemCount -= num4;
+                        int fromToolbelt = player.inventory.DecItem(ammo, deficit, false, null);
+                        taken += fromToolbelt;
+                        deficit -= fromToolbelt;
                     }
 
-                    if (itemCount > 0)
+                    if (deficit > 0)
                     {
-                        int num5 = ContainerHelper.RemoveNearbyItems(new Vector3i(player.position), config.CraftingDistance, config.AllowLockedContainers, ammo, itemCount, null);
-                        num2 += num5;
-                        itemCount -= num5;
+                        int fromContainers = ContainerHelper.RemoveNearbyItems(new Vector3i(player.position), config.CraftingDistance, config.AllowLockedContainers, ammo, deficit, null);
+                        taken += fromContainers;
+                        deficit -= fromContainers;
                     }
 
-                    __result = num2;
+                    __result = taken;
                     return false; // Skip original method
                 }
                 catch (Exception ex)
