@@ -72,7 +72,7 @@ namespace ProxiStack
             }
             catch (Exception e)
             {
-                global::Log.Warning(string.Format("[ProxiStack] NetPackageProxiStack read error: {0}", (object)e.Message));
+                Log.Warning(string.Format("[ProxiStack] NetPackageProxiStack read error: {0}", e.Message));
             }
         }
 
@@ -104,7 +104,7 @@ namespace ProxiStack
             }
             catch (Exception e)
             {
-                global::Log.Warning(string.Format("[ProxiStack] NetPackageProxiStack write error: {0}", (object)e.Message));
+                Log.Warning(string.Format("[ProxiStack] NetPackageProxiStack write error: {0}", e.Message));
             }
         }
 
@@ -185,7 +185,7 @@ namespace ProxiStack
             }
             catch (Exception e)
             {
-                global::Log.Warning(string.Format("[ProxiStack] NetPackageProxiStack process error: {0}", (object)e.Message));
+                Log.Warning(string.Format("[ProxiStack] NetPackageProxiStack process error: {0}", e.Message));
             }
         }
     }

@@ -1063,10 +1063,10 @@ namespace ProxiStack
                 {
                     if (_type == typeof(NetPackageProxiStack))
                     {
-                        var fieldStatic = typeof(NetPackageManager).GetField("packageIdToClass", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                        var fieldStatic = typeof(NetPackageManager).GetField("packageIdToClass", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                         if (fieldStatic != null)
                         {
-                            var vanillaArray = fieldStatic.GetValue(null) as System.Type[];
+                            var vanillaArray = fieldStatic.GetValue(null) as Type[];
                             if (vanillaArray != null)
                             {
                                 // Search for the dynamically assigned ProxiStack index in the array
@@ -1341,8 +1341,8 @@ namespace ProxiStack
                     if (!_fieldsInitialized)
                     {
                         _fieldsInitialized = true;
-                        _activeAmmoField = typeof(XUiC_HUDStatBar).GetField("activeAmmoItemValue", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                        _ammoCountField = typeof(XUiC_HUDStatBar).GetField("currentAmmoCount", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                        _activeAmmoField = typeof(XUiC_HUDStatBar).GetField("activeAmmoItemValue", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                        _ammoCountField = typeof(XUiC_HUDStatBar).GetField("currentAmmoCount", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     }
 
                     if (_activeAmmoField == null || _ammoCountField == null) return;
@@ -1568,7 +1568,7 @@ namespace ProxiStack
 
                     // Cost of the selected texture, looked up by actionData.idx in
                     // BlockTextureData.list.
-                    int cost = global::BlockTextureData.list[actionData.idx].PaintCost;
+                    int cost = BlockTextureData.list[actionData.idx].PaintCost;
                     var holdingEntity = _actionData?.invData?.holdingEntity;
                     if (holdingEntity == null) return true;
 

@@ -39,9 +39,9 @@ namespace ProxiStack
         public static XUiController FindButton(string id)
         {
             // Searches the backpack window first and falls back to the container controls.
-            XUiController result = BackpackWindow?.GetChildById(id) as XUiController;
+            XUiController result = BackpackWindow?.GetChildById(id);
             if (result != null) return result;
-            return ContainerControls?.GetChildById(id) as XUiController;
+            return ContainerControls?.GetChildById(id);
         }
 
         public static bool HasMoveDestinationOpen(XUiC_BackpackWindow backpackWindow = null)

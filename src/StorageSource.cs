@@ -1,6 +1,3 @@
-using System;
-using ItemValue = global::ItemValue;
-
 namespace ProxiStack
 {
     /// <summary>
