@@ -681,8 +681,7 @@ namespace ProxiStack
                         if (dx > radius.x || dy > radius.y || dz > radius.z)
                             continue;
 
-                        Bag bag = ent.bag;
-                        ItemStack[] items = GetBagItems(bag);
+                        ItemStack[] items = GetBagItems(ent.bag);
                         if (items == null)
                             continue;
 
@@ -704,10 +703,10 @@ namespace ProxiStack
             // listed twice, its last position wins. List.Sort is not stable, so sources of the
             // same type may not keep scan order.
             Dictionary<StorageType, int> priorityIndex = new Dictionary<StorageType, int>();
-            var be = ProxiStackMod.Instance?.Config?.StoragePriority;
-            if (be != null)
-                for (int i = 0; i < be.Count; i++)
-                    priorityIndex[be[i]] = i;
+            var priority = ProxiStackMod.Instance?.Config?.StoragePriority;
+            if (priority != null)
+                for (int i = 0; i < priority.Count; i++)
+                    priorityIndex[priority[i]] = i;
             // The sort also runs after a caught exception, ordering whatever was collected before
             // the failure.
             sources.Sort((a, b) =>

@@ -167,17 +167,15 @@ namespace ProxiStack
 
                     // World positions are rebuilt from the position the server took the offsets
                     // from, since the player may have moved since.
-                    Vector3i playerPos = this.basePosition;
-
                     if (this.containerOffsets != null)
                     {
                         switch (this.actionType)
                         {
                             case ProxiStackType.Stash:
-                                ProxiStackManager.PerformStashClient(playerPos, this.containerOffsets);
+                                ProxiStackManager.PerformStashClient(this.basePosition, this.containerOffsets);
                                 break;
                             case ProxiStackType.Restock:
-                                ProxiStackManager.PerformRestockClient(playerPos, this.containerOffsets);
+                                ProxiStackManager.PerformRestockClient(this.basePosition, this.containerOffsets);
                                 break;
                         }
                     }

@@ -1063,10 +1063,10 @@ namespace ProxiStack
                 {
                     if (_type == typeof(NetPackageProxiStack))
                     {
-                        var fieldStatic = typeof(NetPackageManager).GetField("packageIdToClass", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-                        if (fieldStatic != null)
+                        var packageIdToClassField = typeof(NetPackageManager).GetField("packageIdToClass", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                        if (packageIdToClassField != null)
                         {
-                            var vanillaArray = fieldStatic.GetValue(null) as Type[];
+                            var vanillaArray = packageIdToClassField.GetValue(null) as Type[];
                             if (vanillaArray != null)
                             {
                                 // Search for the dynamically assigned ProxiStack index in the array

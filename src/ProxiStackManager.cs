@@ -146,10 +146,8 @@ namespace ProxiStack
                     // are skipped.
                     var container = ContainerHelper.GetLootableAtPosition(center + offset);
                     if (container.TileEntity == null || container.Storage == null) continue;
-                    var inventory = container.Storage;
-                    if (inventory == null) continue;
                     XUiM_LootContainer.StashItems(
-                        BackpackWindow, Backpack, inventory, 0,
+                        BackpackWindow, Backpack, container.Storage, 0,
                         ContainerControls?.LockedSlots ?? new PackedBoolArray(0), moveKind,
                         ContainerControls?.MoveStartBottomRight ?? false);
                     container.TileEntity.SetModified();

@@ -40,19 +40,18 @@ namespace ProxiStack
             {
                 // knownPackageTypes is reached by reflection as a static field of any visibility.
                 // Every failure on this path is only logged, and initialization still completes.
-                Type npmType = typeof(NetPackageManager);
-                FieldInfo ktField = npmType.GetField("knownPackageTypes",
+                FieldInfo knownTypesField = typeof(NetPackageManager).GetField("knownPackageTypes",
                     BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-                if (ktField != null)
+                if (knownTypesField != null)
                 {
-                    System.Collections.IDictionary kt = ktField.GetValue(null) as System.Collections.IDictionary;
-                    if (kt != null)
+                    System.Collections.IDictionary knownTypes = knownTypesField.GetValue(null) as System.Collections.IDictionary;
+                    if (knownTypes != null)
                     {
                         // The Contains check keeps Add from throwing on a duplicate key when the
                         // type is already registered.
-                        if (!kt.Contains("NetPackageProxiStack"))
+                        if (!knownTypes.Contains("NetPackageProxiStack"))
                         {
-                            kt.Add("NetPackageProxiStack", typeof(NetPackageProxiStack));
+                            knownTypes.Add("NetPackageProxiStack", typeof(NetPackageProxiStack));
                             Log.Out("[ProxiStack] NetPackageProxiStack registered in knownPackageTypes successfully.");
                         }
                         else

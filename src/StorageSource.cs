@@ -34,13 +34,11 @@ namespace ProxiStack
             // Bag grids aren't tile entities: ItemStackGrid.Touch() marks the grid modified.
             if (Entity is EntityVehicle vehicle)
             {
-                ItemStackGrid grid = ContainerHelper.GetBagGrid(vehicle.bag);
-                grid?.Touch();
+                ContainerHelper.GetBagGrid(vehicle.bag)?.Touch();
             }
             else if (Entity is EntityDrone drone)
             {
-                ItemStackGrid grid = ContainerHelper.GetBagGrid(drone.bag);
-                grid?.Touch();
+                ContainerHelper.GetBagGrid(drone.bag)?.Touch();
             }
         }
     }
