@@ -136,8 +136,8 @@ namespace ProxiStack
                 LockBorderColor = ReadColor(xml, "LockedSlotsBorderColor", new Color32(128, 0, 0, 0));
 
                 // Hotkeys
-                StashHotkeys = ReadKeyCodes(xml, "StashHotkeys", "308 120");
-                RestockHotkeys = ReadKeyCodes(xml, "RestockHotkeys", "308 122");
+                StashHotkeys = ReadKeyCodes(xml, "StashHotkeys", $"{(int)KeyCode.LeftAlt} {(int)KeyCode.X}");
+                RestockHotkeys = ReadKeyCodes(xml, "RestockHotkeys", $"{(int)KeyCode.LeftAlt} {(int)KeyCode.Z}");
                 LockHotkeys = ReadKeyCodes(xml, "LockHotkeys", ((int)KeyCode.LeftAlt).ToString());
 
                 // Multiplayer settings
