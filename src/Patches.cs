@@ -1398,8 +1398,6 @@ namespace ProxiStack
             /// </summary>
             public static void Prefix()
             {
-                var config = ProxiStackMod.Instance?.Config;
-                if (config == null) return;
                 Patches.ActionState.IsRepairActive = true;
             }
 
